@@ -87,7 +87,7 @@ public class MelrovoMetadataAdapter : MetadataProviderAdapter
         string[] tableArray = tableName.Split('.');
         if (tableArray[0] == "1" && tableArray[1] == "12576" && tableArray[2] == "0")
         {
-          if (!users[user].Contains("0"))
+          if (!users.ContainsKey(user) || !users[user].Contains("0"))
           {
             throw new CreditsException(-1, "User not authorized", "You are not authorized to see this item");
           }
