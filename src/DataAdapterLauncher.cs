@@ -66,6 +66,7 @@ public class DataAdapterLauncher
           LSAdapterLoggerByDate.Instance.log(method, ConsoleColor.DarkYellow);
           LSAdapterLoggerByDate.Instance.log(trying, ConsoleColor.DarkYellow);
 
+          TcpClient metadataProviderConnection = null, dataProviderConnection = null, dataProviderNotifyConnection = null;
           try
           {
             // Metadata adapter initialization and start 
@@ -73,7 +74,7 @@ public class DataAdapterLauncher
             metadataProvider.Adapter = new MelrovoMetadataAdapter(config["apiUrls"].Split(','));
 
             // Metadata Server TCP Connection
-            TcpClient metadataProviderConnection = new TcpClient(config["lighstreamerIP"], Int32.Parse(config["metaPort"]));
+            metadataProviderConnection = new TcpClient(config["lighstreamerIP"], Int32.Parse(config["metaPort"]));
             metadataProvider.RequestStream = metadataProviderConnection.GetStream();
             metadataProvider.ReplyStream = metadataProviderConnection.GetStream();
 
@@ -85,12 +86,12 @@ public class DataAdapterLauncher
             dataProvider.Adapter = dataProviderAdapter;
 
             // Data Adapter TCP Connection
-            TcpClient dataProviderConnection = new TcpClient(config["lighstreamerIP"], Int32.Parse(config["adapterPort"]));
+            dataProviderConnection = new TcpClient(config["lighstreamerIP"], Int32.Parse(config["adapterPort"]));
             dataProvider.RequestStream = dataProviderConnection.GetStream();
             dataProvider.ReplyStream = dataProviderConnection.GetStream();
 
             // Data Notify Server DAta TCP Connection
-            TcpClient dataProviderNotifyConnection = new TcpClient(config["lighstreamerIP"], Int32.Parse(config["notifiPort"]));
+            dataProviderNotifyConnection = new TcpClient(config["lighstreamerIP"], Int32.Parse(config["notifiPort"]));
             dataProvider.NotifyStream = dataProviderNotifyConnection.GetStream();
 
             dataProvider.Start();
@@ -111,6 +112,11 @@ public class DataAdapterLauncher
           catch (Exception ex)
           {
             isRunning = false;
+            // Close what this attempt opened, so that each retry starts afresh.
+            metadataProviderConnection?.Close();
+            dataProviderConnection?.Close();
+            dataProviderNotifyConnection?.Close();
+            parserClient?.Close();
             LSAdapterLoggerByDate.Instance.log(fail, ConsoleColor.Red);
             LSAdapterLoggerByDate.Instance.log(adviceToStartLS, ConsoleColor.Red);
             LSAdapterLoggerByDate.Instance.log(ex.Message, ConsoleColor.Red);

@@ -11,11 +11,18 @@ namespace EasySockets
   */
   public class EasySocket
   {
+    private Socket socket;
+
     public void Connect(string ip, string port, Func<string, Socket, bool> onData)
     {
-      Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+      socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
       socket.Connect(ip, int.Parse(port));
       new Thread(() => Receive(socket, onData)) { IsBackground = true }.Start();
+    }
+
+    public void Close()
+    {
+      socket?.Close();
     }
 
     private static void Receive(Socket socket, Func<string, Socket, bool> onData)
@@ -41,6 +48,10 @@ namespace EasySockets
       catch (SocketException ex)
       {
         LSAdapterLoggerByDate.Instance.log("EasySocket.cs:Receive. " + ex.Message, ConsoleColor.Red);
+      }
+      catch (ObjectDisposedException)
+      {
+        // Closed by Close().
       }
       finally
       {

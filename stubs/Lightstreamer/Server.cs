@@ -43,9 +43,9 @@ namespace Lightstreamer.DotNet.Server
             writer.WriteLine(fields[0] + "|" + reply);
           }
         }
-        catch (IOException)
+        catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
         {
-          // The Lightstreamer Server closed the connection.
+          // The Lightstreamer Server, or the launcher on a failed start, closed the connection.
         }
       }) { IsBackground = true }.Start();
     }
