@@ -185,7 +185,7 @@ public class MelrovoAdapter : IDataProvider
     String comilla = "|";
     foreach (String key in resultTable.Keys)
     {
-      mensaje += comilla + key + comilla + resultTable[key].ToString();
+      mensaje += comilla + key + comilla + resultTable[key];
       i++;
     }
     LSAdapterLoggerByDate.Instance.log((mensaje).ToString(), consColor);

@@ -164,8 +164,8 @@ public class DataAdapterTests
     Assert.Equal("Unsubscribe|" + item + "|OK", server.Ask("Unsubscribe|" + item));
     adapter.ReceiveData("{\"UniqueKey\":\"A*B&C-D E\",\"Last\":3}", null);
     Assert.Equal("Subscribe|X|True", server.Ask("Subscribe|X"));
-    adapter.ReceiveData("{\"UniqueKey\":\"X\",\"LogParser\":\"" + mark + "\"}", null);
-    Assert.Equal("Update|X|False|{\"UniqueKey\":\"X\",\"LogParser\":\"" + mark + "\"}", notify.Reader.ReadLine());
-    Assert.Contains("|UniqueKey|X|LogParser|" + mark, ServerEnd.TodaysLog());
+    adapter.ReceiveData("{\"UniqueKey\":\"X\",\"LogParser\":\"" + mark + "\",\"Bid\":null}", null);
+    Assert.Equal("Update|X|False|{\"UniqueKey\":\"X\",\"LogParser\":\"" + mark + "\",\"Bid\":null}", notify.Reader.ReadLine());
+    Assert.Contains("|UniqueKey|X|LogParser|" + mark + "|Bid|", ServerEnd.TodaysLog());
   }
 }
