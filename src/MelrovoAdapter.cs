@@ -15,6 +15,7 @@ public class MelrovoAdapter : IDataProvider
 
   //Variables to log data.
   private static long DataPackagesValid = 0, DataPackagesDiscarded = 0, DataPackagesReceived = 0;
+  private static readonly object DataPackagesLock = new object();
 
   public MelrovoAdapter()
   {
@@ -107,7 +108,7 @@ public class MelrovoAdapter : IDataProvider
     string Cadena = "";
     try
     {
-      lock (data)
+      lock (DataPackagesLock)
       {
         byte[] byteArray2 = Encoding.Default.GetBytes(data);
         Cadena = Encoding.UTF8.GetString(byteArray2);
