@@ -85,7 +85,7 @@ public class MelrovoMetadataAdapter : MetadataProviderAdapter
       {
         string tableName = tables[t].Id.ToString();
         string[] tableArray = tableName.Split('.');
-        if (tableArray[0] == "1" && tableArray[1] == "12576" && tableArray[2] == "0")
+        if (tableArray.Length > 2 && tableArray[0] == "1" && tableArray[1] == "12576" && tableArray[2] == "0")
         {
           if (!users.ContainsKey(user) || !users[user].Contains("0"))
           {
