@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Lightstreamer.Interfaces.Metadata;
 using Utils;
@@ -7,7 +8,7 @@ using System.IdentityModel.Tokens.Jwt;
 
 public class MelrovoMetadataAdapter : MetadataProviderAdapter
 {
-  private static Dictionary<string, List<string>> users = new Dictionary<string, List<string>>();
+  private static ConcurrentDictionary<string, List<string>> users = new ConcurrentDictionary<string, List<string>>();
 
   //------------------->STATIC VARIABLES TO MANAGE TOKEN VERIFICATIONS <--------------------//
   private static string[] apiURLs;
