@@ -39,7 +39,7 @@ public class DataAdapterLauncher
     string sentryDNS = "";
     try
     {
-      sentryDNS = (config["Sentry.DNS"]);
+      sentryDNS = config["Sentry.DNS"];
     }
     catch (Exception ex)
     {
