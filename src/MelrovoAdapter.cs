@@ -110,8 +110,8 @@ public class MelrovoAdapter : IDataProvider
     {
       lock (DataPackagesLock)
       {
-        byte[] byteArray2 = Encoding.Default.GetBytes(data);
-        Cadena = Encoding.UTF8.GetString(byteArray2);
+        byte[] byteArray = Encoding.Default.GetBytes(data);
+        Cadena = Encoding.UTF8.GetString(byteArray);
 
         DataPackagesReceived += 1;
         if (ValidateJSON(Cadena))
@@ -181,15 +181,13 @@ public class MelrovoAdapter : IDataProvider
   /// <param name="consColor"></param>
   public static void LogDataPacket(IDictionary resultTable, ConsoleColor consColor)
   {
-    int i = 0;
     String mensaje = "";
-    String comilla = "|";
+    String separator = "|";
     foreach (String key in resultTable.Keys)
     {
-      mensaje += comilla + key + comilla + resultTable[key];
-      i++;
+      mensaje += separator + key + separator + resultTable[key];
     }
-    LSAdapterLoggerByDate.Instance.log((mensaje).ToString(), consColor);
+    LSAdapterLoggerByDate.Instance.log(mensaje, consColor);
   }
 
   /// <summary>
@@ -210,6 +208,6 @@ public class MelrovoAdapter : IDataProvider
       i++;
     }
     mensaje += " }";
-    LSAdapterLoggerByDate.Instance.log((mensaje).ToString(), consColor);
+    LSAdapterLoggerByDate.Instance.log(mensaje, consColor);
   }
 }
