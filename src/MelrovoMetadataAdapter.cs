@@ -60,8 +60,8 @@ public class MelrovoMetadataAdapter : MetadataProviderAdapter
 
   public override string[] GetSchema(string user, string session, string id, string schema)
   {
-    string[] items = schema.Split(" ".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-    return items;
+    string[] fields = schema.Split(" ".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+    return fields;
   }
 
   public override bool IsModeAllowed(string user, string item, Mode mode)
@@ -84,7 +84,7 @@ public class MelrovoMetadataAdapter : MetadataProviderAdapter
     {
       try
       {
-        string tableName = tables[t].Id.ToString();
+        string tableName = tables[t].Id;
         string[] tableArray = tableName.Split('.');
         if (tableArray.Length > 2 && tableArray[0] == "1" && tableArray[1] == "12576" && tableArray[2] == "0")
         {
@@ -151,9 +151,9 @@ public class MelrovoMetadataAdapter : MetadataProviderAdapter
   {
 
     var handler = new JwtSecurityTokenHandler();
-    JwtSecurityToken paystream = handler.ReadJwtToken(pstrJWT);
+    JwtSecurityToken token = handler.ReadJwtToken(pstrJWT);
     /*".Protocol.Payload;" se reemplazo por el toString por que retornaba un objeto y se realizò ese cambio para que retorne un string  con lo que contiene el Payload*/
 
-    return paystream.ToString();
+    return token.ToString();
   }
 }
